@@ -7,14 +7,14 @@ using Xunit;
 
 namespace PrilaVia.Tests
 {
-    /// <summary>Registers a client the way its installer does: an uninstall entry in (Mono's) registry and a product-named exe with a file version.</summary>
+    /// <summary>Registers a client the way its installer does: an uninstall entry in (Mono's) registry and a product-named exe with a file version (a copy of the version server stub, 3.3.1, which exits at once when started).</summary>
     internal static class TestClient
     {
         internal const string Uninstall = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\";
         internal static string Install(string entry = "TestMilelixDesk", string displayVersion = "3.3.1", string folder = null, bool withExe = true)
         {
             folder = folder ?? Path.Combine(Path.GetTempPath(), "MilelixDesk-" + Guid.NewGuid().ToString("N"));
-            if (withExe) { Directory.CreateDirectory(folder); File.Copy(typeof(MaintenanceResult).Assembly.Location, Path.Combine(folder, "MilelixDesk.exe"), true); }
+            if (withExe) { Directory.CreateDirectory(folder); File.Copy(typeof(VersionStub.VersionServer).Assembly.Location, Path.Combine(folder, "MilelixDesk.exe"), true); }
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Uninstall + entry))
             { key.SetValue("DisplayName", "MilelixDesk"); key.SetValue("DisplayVersion", displayVersion); key.SetValue("InstallLocation", folder); key.SetValue("UninstallString", "\"" + Path.Combine(folder, "uninstall.exe") + "\""); }
             return folder;
