@@ -22,7 +22,7 @@ namespace PrilaVia.Tests
         internal static void RemoveAll()
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Uninstall, true))
-                if (key != null) foreach (string name in key.GetSubKeyNames()) if (name.StartsWith("TestMilelix")) key.DeleteSubKeyTree(name);
+                if (key != null) foreach (string name in key.GetSubKeyNames()) if (name.StartsWith("TestMilelix", StringComparison.OrdinalIgnoreCase)) key.DeleteSubKeyTree(name);
         }
     }
 }
