@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -23,11 +24,23 @@ namespace PrilaVia.Tests
             }
         }
 
+        /// <summary>Every form of the tests lives on one UI thread, as in the program.</summary>
+        static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+        static readonly Thread ui = StartUi();
+        static Thread StartUi() { var thread = new Thread(() => { foreach (Action work in uiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true }; thread.SetApartmentState(ApartmentState.STA); thread.Start(); return thread; }
+        static void OnUiThread(Action body)
+        {
+            Exception failure = null; var done = new ManualResetEventSlim();
+            uiWork.Add(() => { try { body(); } catch (Exception ex) { failure = ex; } finally { done.Set(); } });
+            Assert.True(done.Wait(180000)); if (failure != null) throw failure;
+        }
+
         [Fact]
         public void OutcomeFillsNumberedColouredRowsAndDetailsToggle()
         {
-            using (var form = new UnifiedForm(false))
+            OnUiThread(() =>
             {
+                var form = new UnifiedForm(false);
                 form.Show();
                 var outcome = new UnifiedOutcome();
                 outcome.Repairs.Add("ساعت ویندوز: اصلاح شد"); outcome.Repairs.Add("ساعت ویندوز: اصلاح شد"); outcome.Healthy.Add("فایروال ویندوز: سالم"); outcome.Warnings.Add("سرویس و اجرا: سرویس پیدا نشد");
@@ -38,7 +51,8 @@ namespace PrilaVia.Tests
                 Control detail = form.Controls.Find("Detail", true)[0];
                 form.ToggleDetails(); Assert.True(detail.Visible);
                 form.ToggleDetails(); Assert.False(detail.Visible);
-            }
+                form.Close();
+            });
         }
 
         [Fact]
@@ -48,15 +62,13 @@ namespace PrilaVia.Tests
             AgainstStub(server =>
             {
                 List<string> grid = null; string status = null;
-                var thread = new Thread(() =>
+                OnUiThread(() =>
                 {
                     var form = new UnifiedForm(true);
                     var timer = new System.Windows.Forms.Timer { Interval = 200 };
                     timer.Tick += delegate { if (form.RunButton.Text != "اجرای دوباره") return; timer.Stop(); grid = form.Results.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value + " | " + r.Cells[2].Value + " | " + r.Cells[3].Value).ToList(); status = form.Status.Text; form.Close(); };
                     timer.Start(); Application.Run(form);
                 });
-                thread.SetApartmentState(ApartmentState.STA); thread.Start();
-                Assert.True(thread.Join(180000));
                 Assert.Contains(grid, r => r.StartsWith("نتیجه نهایی | ناموفق | ") && r.Contains("فقط در ویندوز"));
                 Assert.Contains("فقط در ویندوز", status);
                 Assert.Contains(grid, r => r.StartsWith("گزارش نتیجه | ذخیره شد"));
