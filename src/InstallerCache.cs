@@ -64,11 +64,10 @@ namespace PrilaVia
         /// <summary>true: keep the validated download and its record for the next run; false: drop the cached copy.</summary>
         internal void CommitValidated(bool valid)
         {
-            File.Delete(recordFile);
+            Directory.CreateDirectory(Path.GetDirectoryName(cacheFile)); File.Delete(recordFile);
             if (!valid) { File.Delete(cacheFile); CachePath = null; return; }
             if (!Reused)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(cacheFile));
                 stream.Position = 0;
                 using (FileStream output = File.Create(cacheFile)) stream.CopyTo(output);
             }

@@ -128,6 +128,7 @@ namespace PrilaVia
             var result = new MaintenanceResult { Changed = true };
             MilelixDnsRepair.Apply(PublicResolvers, result.Log);
             result.Success = Resolves(host, report);
+            Directory.CreateDirectory(noteFolder);
             File.WriteAllText(Path.Combine(noteFolder, "بازگردانی DNS درسان‌دسک.txt"), "ابزار پشتیبانی درسان‌دسک چون نام سرور درسان (" + host + ") شناسایی نمی‌شد، DNS کارت‌های شبکه را روی " + string.Join(" و ", PublicResolvers) + " گذاشت.\r\nبرای بازگرداندن تنظیم قبلی، ابزار پشتیبانی را باز کنید و از منوی «ابزارها» گزینهٔ «بازگردانی تغییر DNS» را بزنید.\r\n", Encoding.UTF8);
             result.Message = "DNS کارت‌های شبکه روی " + string.Join(" و ", PublicResolvers) + " تنظیم شد" + (result.Success ? " و نام سرور درسان اکنون شناسایی می‌شود." : " ولی نام سرور درسان هنوز شناسایی نمی‌شود.") + " راهنمای بازگردانی روی دسکتاپ است.";
             return result;
