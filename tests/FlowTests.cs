@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using VersionStub;
@@ -72,6 +73,7 @@ namespace PrilaVia.Tests
                 Assert.Contains(grid, r => r.StartsWith("نتیجه نهایی | ناموفق | ") && r.Contains("فقط در ویندوز"));
                 Assert.Contains("فقط در ویندوز", status);
                 Assert.Contains(grid, r => r.StartsWith("گزارش نتیجه | ذخیره شد"));
+                foreach (string zip in grid.Select(r => Regex.Match(r, "Milelix-Report-[^ ]+\\.zip").Value).Where(z => z.Length > 0)) File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), zip));
                 return 0;
             });
         }
