@@ -84,7 +84,8 @@ namespace PrilaVia
         /// <summary>Puts the installer of url at installerPath: the cached copy when the server still names the same file, else a download.</summary>
         internal static InstallerAcquisition Acquire(string url, string installerPath, string root, InstallerHttpTransport transport, Action<int, string> progress, Action<string> log)
         {
-            string key = Hash(new MemoryStream(Encoding.UTF8.GetBytes(url))), cacheFile = Path.Combine(root, key + ".bin"), recordFile = Path.Combine(root, key + ".txt");
+            string key; using (SHA256 sha = SHA256.Create()) key = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(url))).Replace("-", string.Empty);
+            string cacheFile = Path.Combine(root, key + ".bin"), recordFile = Path.Combine(root, key + ".txt");
             InstallerCacheRecord server = transport.Head(url), cached = InstallerCacheRecord.Load(recordFile);
             log("Installer HEAD; finalHost=" + new Uri(server.FinalAddress).Host + "; length=" + server.Length + "; etag=" + server.ETag + "; lastModified=" + server.LastModified);
             string method = null;
@@ -99,7 +100,7 @@ namespace PrilaVia
                 if (method != null) { File.Copy(cacheFile, installerPath, true); progress(45, "فایل ذخیره‌شده با نسخه سرور یکی است."); }
                 else transport.Download(server.FinalAddress, installerPath, percent => progress(5 + percent * 40 / 100, "در حال دریافت نصب‌کننده... " + percent + "٪"));
                 FileStream stream = new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
-                server.Sha256 = Hash(stream);
+                server.Sha256 = MilelixDeskUpdater.ComputeSha256(installerPath);
                 if (method == null || server.Sha256 == cached.Sha256)
                 {
                     log(method == null ? "Installer downloaded; bytes=" + stream.Length : "Cached installer reused; sha256 verified.");
@@ -109,7 +110,6 @@ namespace PrilaVia
             }
         }
 
-        private static string Hash(Stream stream) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty).ToLowerInvariant(); }
     }
 
     internal static class MilelixMsiLogging

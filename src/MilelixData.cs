@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Management;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
@@ -43,9 +42,8 @@ namespace PrilaVia
         {
             var lines = new List<string>();
             if (Directory.Exists(folder))
-                using (SHA256 sha = SHA256.Create())
-                    foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
-                        using (FileStream stream = File.OpenRead(file)) lines.Add(file.Substring(folder.Length + 1) + "|" + BitConverter.ToString(sha.ComputeHash(stream)));
+                foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                    lines.Add(file.Substring(folder.Length + 1) + "|" + MilelixDeskUpdater.ComputeSha256(file));
             return lines;
         }
         internal static Process[] Running() { return Process.GetProcesses().Where(p => MilelixCleanInstall.IsProductName(p.ProcessName)).ToArray(); }

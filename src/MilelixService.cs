@@ -34,11 +34,7 @@ namespace PrilaVia
         }
         public void SetAutomatic(string name)
         {
-            using (Process sc = Process.Start(new ProcessStartInfo("sc.exe", "config \"" + name + "\" start= auto") { UseShellExecute = false, CreateNoWindow = true }))
-            {
-                sc.WaitForExit();
-                if (sc.ExitCode != 0) throw new InvalidOperationException("نوع راه‌اندازی سرویس " + name + " خودکار نشد (کد خروج sc: " + sc.ExitCode + ").");
-            }
+            NativeCommand.Run("sc.exe", "config \"" + name + "\" start= auto");
             result.Log("Service " + name + " set to automatic start");
         }
         public void Start(string name)

@@ -606,7 +606,7 @@ namespace PrilaVia {
             return builder.ToString();
         }
 
-        private static string ComputeSha256(string path) {
+        internal static string ComputeSha256(string path) {
             using (SHA256 sha = SHA256.Create()) using (FileStream stream = File.OpenRead(path)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", String.Empty).ToLowerInvariant();
         }
 
