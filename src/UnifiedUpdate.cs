@@ -51,12 +51,12 @@ namespace PrilaVia
             return false;
         }
 
-        /// <summary>The first version in the text (a missing build counts as 0); 0.0.0 when unreadable.</summary>
+        /// <summary>The first version in the text as major.minor.build (a missing build counts as 0, a revision is dropped, as NormalizeVersion does to the installed version); 0.0.0 when unreadable.</summary>
         internal static Version ParseVersion(string text)
         {
             Version version;
             if (!DiagnosticEngine.TryParseMilelixVersion(text, out version)) return new Version(0, 0, 0);
-            return version.Build < 0 ? new Version(version.Major, version.Minor, 0) : version;
+            return new Version(version.Major, version.Minor, Math.Max(0, version.Build));
         }
         internal static string NormalizeVersion(string text) { Version version = ParseVersion(text); return version.Major + "." + version.Minor + "." + version.Build; }
         internal static bool NeedsUpdate(string current, UnifiedVersionResponse response) { return ParseVersion(response.version) > ParseVersion(current); }

@@ -45,6 +45,7 @@ namespace PrilaVia.Tests
         public void FlowDecidesFromServerVersion()
         {
             Assert.Contains(UnifiedFlow.Run(new Ops { Installed = "3.4.0.5" }).Healthy, h => h.StartsWith("نسخه نصب‌شده از نسخه اعلام‌شده سرور جدیدتر است"));
+            Assert.Contains("نسخه نصب‌شده با نسخه اعلام‌شده سرور یکسان است.", UnifiedFlow.Run(new Ops { Reply = R("3.3.1.0") }).Healthy);
             foreach (var c in new[] { Tuple.Create("3.3.0", true, " • الزامی"), Tuple.Create("3.3.0", false, ""), Tuple.Create((string)null, false, " • نصب تازه") })
             {
                 var ops = new Ops { Installed = c.Item1, After = "3.4.0", Reply = R("3.4.0", c.Item2) };
