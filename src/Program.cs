@@ -98,7 +98,7 @@ namespace PrilaVia {
                 if (plan == null) throw new InvalidOperationException("برنامه به‌روزرسانی موجود نیست.");
                 result.RandomIdResetRequested = plan.ResetRandomId;
                 result.DirectInstall = !plan.ResetRandomId && plan.OldInstallations.Count == 0;
-                result.ExpectedUninstallCount = plan.ResetRandomId ? plan.OldInstallations.Count : 0;
+                result.ExpectedUninstallCount = plan.OldInstallations.Count;
                 if (Path.DirectorySeparatorChar != '\\') throw new PlatformNotSupportedException("به‌روزرسانی خودکار فقط در ویندوز پشتیبانی می‌شود.");
                 MaintenanceSecurity.RequireAdministrator();
                 AddLog(result, "ToolVersion=3.3.1; ExecutablePath=" + Application.ExecutablePath + "; IsAdministrator=" + IsCurrentProcessAdministrator());

@@ -55,6 +55,8 @@ namespace PrilaVia.Tests
             Assert.Equal(new[] { "/x " + A + " /passive /norestart", "/x " + B + " /passive /norestart" }, commands.Select(c => c.Arguments));
             Assert.All(commands, c => Assert.EndsWith("msiexec.exe", c.FileName));
             Assert.Throws<InvalidOperationException>(() => MilelixDeskUpdater.BuildUninstallCommands(new[] { Msi(A, "MsiExec.exe /X" + B) }));
+            var plan = new MilelixUpdatePlan(); plan.OldInstallations.Add(Msi(A, "MsiExec.exe /X" + A));
+            Assert.Contains("نسخه فعلی حذف نشده است.", MilelixDeskUpdater.Execute(plan, null).Message);
         }
 
         [Fact]
