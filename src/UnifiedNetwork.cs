@@ -78,11 +78,13 @@ namespace PrilaVia
         internal static void Apply(string[] servers, Action<string> log)
         {
             List<NetworkInterface> adapters = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback).ToList();
-            // An existing backup holds the settings from before the first change, so it is kept.
-            if (!HasBackup && adapters.Count > 0)
+            // An existing backup holds the settings from before the first change, so its lines are
+            // kept and only adapters it does not list yet are added.
+            string[] listed = HasBackup ? File.ReadAllLines(BackupPath).Select(l => l.Split('\t')[0]).ToArray() : new string[0];
+            if (adapters.Any(n => !listed.Contains(n.Name)))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(BackupPath));
-                File.WriteAllLines(BackupPath, adapters.Select(n => n.Name + "\t" + StaticServers(n.Id)));
+                File.AppendAllLines(BackupPath, adapters.Where(n => !listed.Contains(n.Name)).Select(n => n.Name + "\t" + StaticServers(n.Id)));
                 log("DNS backup written: " + BackupPath);
             }
             foreach (NetworkInterface adapter in adapters) { Set(adapter.Name, servers); log("DNS of " + adapter.Name + " set to " + string.Join(", ", servers)); }

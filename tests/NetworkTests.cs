@@ -40,6 +40,9 @@ namespace PrilaVia.Tests
                     .Concat(adapters.Select((n, i) => set + n.Name + (i == 0 ? " source=static address=9.9.9.9 register=primary validate=no" : " source=dhcp"))), File.ReadAllLines(state));
                 MaintenanceResult nothing = MilelixDnsRepair.Restore();
                 Assert.False(nothing.Changed); Assert.Contains("چیزی برای بازگردانی نیست", nothing.Message);
+                // A backup left by an earlier change keeps its line and gains the adapters it lacks.
+                File.WriteAllText(MilelixDnsRepair.BackupPath, "Gone\t\r\n"); MilelixDnsRepair.Apply(new[] { "1.1.1.1" }, t => { });
+                Assert.Equal(new[] { "Gone" }.Concat(adapters.Select(n => n.Name)), File.ReadAllLines(MilelixDnsRepair.BackupPath).Select(l => l.Split('\t')[0]));
             }
             finally
             {
