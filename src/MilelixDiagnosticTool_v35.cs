@@ -92,9 +92,9 @@ namespace PrilaVia
                     try
                     {
                         string app = Convert.ToString(Get(rule, "ApplicationName"));
-                        // This substring test only narrows the list cheaply. Ensure still requires
-                        // an exact path match through Same.
-                        if (string.IsNullOrEmpty(app) || app.IndexOf("dorsandesk", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                        // This product-name test (the one FindExecutable picks the exe by) only narrows
+                        // the list cheaply. Ensure still requires an exact path match through Same.
+                        if (string.IsNullOrEmpty(app) || !MilelixCleanInstall.IsProductName(Path.GetFileNameWithoutExtension(app))) continue;
                         rules.Add(new FirewallRuleInfo
                         {
                             Name = Convert.ToString(Get(rule, "Name")),
