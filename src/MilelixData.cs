@@ -108,7 +108,7 @@ namespace PrilaVia
             foreach (var root in roots)
             {
                 string copy = Path.Combine(Folder, root.Key);
-                MilelixDataFiles.Copy(root.Path, copy);
+                Directory.CreateDirectory(copy); MilelixDataFiles.Copy(root.Path, copy);
                 if (!MilelixDataFiles.Hashes(root.Path).SequenceEqual(MilelixDataFiles.Hashes(copy))) throw new InvalidDataException("پشتیبان «" + root.Path + "» کامل نشد؛ چیزی حذف نشد.");
                 log("Backed up " + root.Path + " to " + copy);
             }
