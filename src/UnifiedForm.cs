@@ -187,9 +187,9 @@ namespace PrilaVia
             // removed rows.
             Results.Rows.Clear(); rows.Clear(); detail.Clear();
             var index = 0;
-            // Repairs and Healthy are de-duplicated but Attention is not, so a repeated follow-up
-            // item gets its own row. Each group restarts at 1 with a different prefix, so stage
-            // keys never collide.
+            // Repairs and Healthy are de-duplicated here, and Attention already is by its getter,
+            // so a repeated item gets one row. Each group restarts at 1 with a different prefix,
+            // so stage keys never collide.
             foreach (var item in result.Repairs.Distinct()) AddResult("اصلاح خودکار " + ++index, "اصلاح شد", item);
             index = 0;
             foreach (var item in result.Healthy.Distinct()) AddResult("بررسی " + ++index, "سالم", item);
