@@ -81,10 +81,11 @@ namespace PrilaVia
             // An existing backup holds the settings from before the first change, so its lines are
             // kept and only adapters it does not list yet are added.
             string[] listed = HasBackup ? File.ReadAllLines(BackupPath).Select(l => l.Split('\t')[0]).ToArray() : new string[0];
-            if (adapters.Any(n => !listed.Contains(n.Name)))
+            List<NetworkInterface> unlisted = adapters.Where(n => !listed.Contains(n.Name)).ToList();
+            if (unlisted.Count > 0)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(BackupPath));
-                File.AppendAllLines(BackupPath, adapters.Where(n => !listed.Contains(n.Name)).Select(n => n.Name + "\t" + StaticServers(n.Id)));
+                File.AppendAllLines(BackupPath, unlisted.Select(n => n.Name + "\t" + StaticServers(n.Id)));
                 log("DNS backup written: " + BackupPath);
             }
             foreach (NetworkInterface adapter in adapters) { Set(adapter.Name, servers); log("DNS of " + adapter.Name + " set to " + string.Join(", ", servers)); }
