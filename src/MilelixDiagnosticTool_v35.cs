@@ -332,10 +332,10 @@ namespace PrilaVia
         }
         public MilelixUpdateResult Install(string current, UnifiedVersionResponse response)
         {
-            MilelixUpdatePlan p = UnifiedUpdate.CreatePlan(current, response);
+            MilelixUpdatePlan plan = UnifiedUpdate.CreatePlan(current, response);
             // Installer progress 0–100 maps to 25–60. For example, v = 50 gives 25 + 1750/100 = 25
             // + 17 = 42 with integer division.
-            var result = MilelixDeskUpdater.Execute(p, (v, t) => progress(25 + v * 35 / 100, t), null, processes => true, stage => Report("نصب", "در حال اجرا", stage));
+            var result = MilelixDeskUpdater.Execute(plan, (v, t) => progress(25 + v * 35 / 100, t), null, processes => true, stage => Report("نصب", "در حال اجرا", stage));
             foreach (string line in result.LogLines) Log(line);
             return result;
         }

@@ -88,7 +88,7 @@ namespace PrilaVia {
             string workingDirectory = null;
             InstallerAcquisition acquisition = null;
             MilelixRandomIdReset randomReset = null;
-            MilelixConfigBackup configBackback = null;
+            MilelixConfigBackup configBackup = null;
             MilelixDataServicePause servicePause = null;
             string configWork = null;
             bool uninstallStarted = false, installerPending = false, installCompleted = false;
@@ -180,10 +180,10 @@ namespace PrilaVia {
                     MilelixDataServicePause.RequireNoRunningMilelix(); configWork = MilelixDataFiles.NewPrivateFolder("InstallConfig", null);
                     MilelixDataRoot configRoot = MilelixDataFiles.Roots().Single(r => r.Key == "Roaming-0");
                     MilelixConfigBackup own = new MilelixConfigBackup(configRoot); own.Capture(configWork);
-                    configBackback = MilelixConfigHandoff.Load(configRoot, MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid()) ?? own;
-                    configBackback.Verify(); result.ConfigBackupVerified = true; result.DataBackupDirectory = Path.GetDirectoryName(configBackback.Receipt.Path);
-                    MilelixConfigHandoff.Save(configBackback, MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid());
-                    AddLog(result, "Config selected for automatic restore: " + configBackback.Receipt.Path);
+                    configBackup = MilelixConfigHandoff.Load(configRoot, MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid()) ?? own;
+                    configBackup.Verify(); result.ConfigBackupVerified = true; result.DataBackupDirectory = Path.GetDirectoryName(configBackup.Receipt.Path);
+                    MilelixConfigHandoff.Save(configBackup, MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid());
+                    AddLog(result, "Config selected for automatic restore: " + configBackup.Receipt.Path);
                 }
 
                 if (plan.ResetRandomId || plan.OldInstallations.Count > 0) {
@@ -241,15 +241,15 @@ namespace PrilaVia {
                 if (installExit == 3010 || installExit == 1641) result.RestartRequired = true;
                 installCompleted = true;
 
-                if (configBackback != null) {
+                if (configBackup != null) {
                     stage = "بازیابی خودکار config پس از نصب"; if (stageChanged != null) stageChanged(stage);
                     servicePause.Pause();
                     List<MilelixInstallationInfo> restoreInstallations = DiagnosticEngine.FindInstalledApplicationsStrict();
                     MilelixProcessCloser.EnsureClosed(new NativeMilelixProcessOperations(restoreInstallations, delegate(string text) { AddLog(result, text); }), confirmProcessClose, delegate(string text) { AddLog(result, text); });
                     MilelixProcessCloser.StopAll(delegate(string text) { AddLog(result, text); });
                     MilelixDataServicePause.RequireNoRunningMilelix();
-                    configBackback.Restore(configWork, delegate(string text) { AddLog(result, text); }); result.ConfigRestored = configBackback.Restored;
-                    MilelixConfigHandoff.Consume(configBackback, MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid());
+                    configBackup.Restore(configWork, delegate(string text) { AddLog(result, text); }); result.ConfigRestored = configBackup.Restored;
+                    MilelixConfigHandoff.Consume(configBackup, MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid());
                 }
 
                 stage = "ثبت و اجرای سرویس پس از نصب"; if (stageChanged != null) stageChanged(stage);
@@ -273,9 +273,9 @@ namespace PrilaVia {
                 AddLog(result, "Update succeeded; restartRequired=" + result.RestartRequired);
                 acquisition.Dispose();
                 try { Directory.Delete(workingDirectory, true); result.InstallerPath = null; } catch { }
-            } catch (Exception exception0) {
+            } catch (Exception thrown) {
                 if (acquisition != null) acquisition.Dispose();
-                Exception exception = exception0.GetBaseException(); string reason = exception.Message; if (result.ExpectedUninstallCount == 0) reason = reason.Replace("؛ نسخه فعلی حذف نشد", "؛ نصب شروع نشد");
+                Exception exception = thrown.GetBaseException(); string reason = exception.Message; if (result.ExpectedUninstallCount == 0) reason = reason.Replace("؛ نسخه فعلی حذف نشد", "؛ نصب شروع نشد");
                 if (!uninstallStarted && !result.InstallStarted && result.RegistryEntriesRemoved == 0 && (randomReset == null || !randomReset.Changed) && !string.IsNullOrWhiteSpace(workingDirectory)) { try { if (Directory.Exists(workingDirectory)) Directory.Delete(workingDirectory, true); result.InstallerPath = null; } catch { } }
                 result.Success = false; result.Cancelled = exception is OperationCanceledException; result.FailureStage = stage; string guidance = BuildFailureGuidance(exception, stage);
                 if (result.InstallStarted && !installCompleted) guidance += MilelixMsiLogging.FailureGuidance(result.InstallerExitCode);
@@ -289,7 +289,7 @@ namespace PrilaVia {
                 if (!String.IsNullOrEmpty(result.InstallerPath)) result.Message += "\r\nنصب‌کننده تأییدشده حفظ شده است: " + result.InstallerPath;
                 AddLog(result, "Update failed; stage=" + stage + "; uninstallStarted=" + uninstallStarted + "; exceptionType=" + exception.GetType().FullName + "; hresult=0x" + ((uint)exception.HResult).ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + "; error=" + reason);
             } finally {
-                if (configBackback != null && !result.Success) result.Message += "\r\nبک\u200cآپ config حفظ شده است:\r\n" + configBackback.Receipt.Path;
+                if (configBackup != null && !result.Success) result.Message += "\r\nبک\u200cآپ config حفظ شده است:\r\n" + configBackup.Receipt.Path;
                 if (servicePause != null) {
                     servicePause.PreserveStopped |= installerPending || uninstallStarted || result.InstallStarted;
                     servicePause.Dispose();

@@ -20,7 +20,7 @@ namespace PrilaVia
         readonly TextBox detail;
         readonly Button reportButton;
         readonly Button detailsButton;
-        readonly Button restoreDnsButton;
+        readonly Button toolsButton;
         readonly TableLayoutPanel root;
         internal bool AutoRestoreDns;
         readonly ToolStripMenuItem dnsRestore;
@@ -99,7 +99,7 @@ namespace PrilaVia
             reportButton.Click += delegate { SaveReport(); };
             detailsButton = Button("جزئیات", 95, false);
             detailsButton.Click += delegate { ToggleDetails(); };
-            restoreDnsButton = Button("ابزارها", 100, false);
+            toolsButton = Button("ابزارها", 100, false);
             var menu = new ContextMenuStrip { RightToLeft = RightToLeft.Yes, Font = MilelixTheme.UiFont(10F, FontStyle.Regular) };
             var performance = new ToolStripMenuItem("آزادسازی RAM و تنظیم اولویت CPU");
             performance.Click += async delegate { await PerformanceAsync(); };
@@ -107,15 +107,15 @@ namespace PrilaVia
             dnsRestore = new ToolStripMenuItem("بازگردانی تغییر DNS") { Enabled = MilelixDnsRepair.HasBackup };
             dnsRestore.Click += async delegate { await RestoreDnsAsync(); };
             menu.Items.Add(dnsRestore);
-            restoreDnsButton.Click += delegate
+            toolsButton.Click += delegate
             {
                 // Re-read on every open, because a backup can be created or removed between
                 // clicks.
                 dnsRestore.Enabled = MilelixDnsRepair.HasBackup;
                 // A negative Y makes the menu open above the button.
-                menu.Show(restoreDnsButton, new Point(0, -menu.PreferredSize.Height));
+                menu.Show(toolsButton, new Point(0, -menu.PreferredSize.Height));
             };
-            buttons.Controls.AddRange(new Control[] { RunButton, reportButton, detailsButton, restoreDnsButton });
+            buttons.Controls.AddRange(new Control[] { RunButton, reportButton, detailsButton, toolsButton });
             root.Controls.Add(buttons, 0, 6);
 
             root.Controls.Add(new Label { Dock = DockStyle.Fill, Text = "تنظیمات و اتصال‌های ذخیره‌شده هنگام نصب پشتیبان‌گیری می‌شوند.", ForeColor = MilelixTheme.Muted, TextAlign = ContentAlignment.MiddleLeft, Font = MilelixTheme.UiFont(9F, FontStyle.Regular), AutoEllipsis = true }, 0, 7);
@@ -256,7 +256,7 @@ namespace PrilaVia
             running = true;
             // Per-run state is reset so that the report button cannot open the previous run's
             // files.
-            RunButton.Enabled = false; reportButton.Enabled = false; restoreDnsButton.Enabled = false; Results.Rows.Clear(); rows.Clear(); progress.Value = 0; outcome = null; savedReport = null; desktopReport = null;
+            RunButton.Enabled = false; reportButton.Enabled = false; toolsButton.Enabled = false; Results.Rows.Clear(); rows.Clear(); progress.Value = 0; outcome = null; savedReport = null; desktopReport = null;
             Status.ForeColor = MilelixTheme.Ink;
             try
             {
@@ -320,7 +320,7 @@ namespace PrilaVia
             finally
             {
                 // The report button is enabled only if the run log was actually written.
-                running = false; RunButton.Enabled = true; RunButton.Text = "اجرای دوباره"; reportButton.Enabled = runLog != null && File.Exists(runLog); restoreDnsButton.Enabled = true; dnsRestore.Enabled = MilelixDnsRepair.HasBackup;
+                running = false; RunButton.Enabled = true; RunButton.Text = "اجرای دوباره"; reportButton.Enabled = runLog != null && File.Exists(runLog); toolsButton.Enabled = true; dnsRestore.Enabled = MilelixDnsRepair.HasBackup;
             }
         }
 
@@ -365,7 +365,7 @@ namespace PrilaVia
             // PerformanceAsync shares the running flag with the other operations but does not
             // request elevation.
             if (running) return;
-            running = true; RunButton.Enabled = false; restoreDnsButton.Enabled = false;
+            running = true; RunButton.Enabled = false; toolsButton.Enabled = false;
             try
             {
                 var summary = await Task.Run(() => UnifiedFlow.Exclusive(() => UnifiedPerformance.Run()));
@@ -374,7 +374,7 @@ namespace PrilaVia
                 Status.Text = summary;
             }
             catch (Exception exception) { Status.Text = "مدیریت منابع کامل نشد: " + exception.Message; }
-            finally { running = false; RunButton.Enabled = true; restoreDnsButton.Enabled = true; }
+            finally { running = false; RunButton.Enabled = true; toolsButton.Enabled = true; }
         }
 
         async Task RestoreDnsAsync()
@@ -383,9 +383,9 @@ namespace PrilaVia
             if (Elevate("--restore-dns")) return;
             // The restore result is shown in the grid and the status, and it is also appended to
             // the log so it can be reported.
-            running = true; RunButton.Enabled = false; restoreDnsButton.Enabled = false; try { var result = await Task.Run(() => UnifiedFlow.Exclusive(() => MilelixDnsRepair.Restore())); AddResult("بازگردانی DNS", result.Success ? "انجام شد" : "ناموفق", result.Message); RecordOperation(result.Message); Status.Text = result.Message; }
+            running = true; RunButton.Enabled = false; toolsButton.Enabled = false; try { var result = await Task.Run(() => UnifiedFlow.Exclusive(() => MilelixDnsRepair.Restore())); AddResult("بازگردانی DNS", result.Success ? "انجام شد" : "ناموفق", result.Message); RecordOperation(result.Message); Status.Text = result.Message; }
             catch (Exception exception) { Status.Text = "بازگردانی کامل نشد: " + exception.Message; }
-            finally { running = false; RunButton.Enabled = true; restoreDnsButton.Enabled = true; dnsRestore.Enabled = MilelixDnsRepair.HasBackup; }
+            finally { running = false; RunButton.Enabled = true; toolsButton.Enabled = true; dnsRestore.Enabled = MilelixDnsRepair.HasBackup; }
         }
     }
 }
