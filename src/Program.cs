@@ -174,7 +174,7 @@ namespace PrilaVia {
                     randomReset = new MilelixRandomIdReset(delegate(string text) { AddLog(result, text); });
                     result.DataBackupDirectory = randomReset.Folder;
                     randomReset.Prepare(plan.OldInstallations);
-                    MilelixConfigHandoff.Suspend((MilelixDataFiles.Roots().Single(r => r.Key == "Roaming-0")), MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid());
+                    MilelixConfigHandoff.Suspend(MilelixDataFiles.Roots().Single(r => r.Key == "Roaming-0"), MilelixConfigHandoff.PendingPath, MilelixDataFiles.CurrentSid());
                 } else {
                     stage = "پشتیبان\u200cگیری و انتخاب config برای بازیابی"; if (stageChanged != null) stageChanged(stage);
                     MilelixDataServicePause.RequireNoRunningMilelix(); configWork = MilelixDataFiles.NewPrivateFolder("InstallConfig", null);
@@ -528,15 +528,15 @@ namespace PrilaVia {
         internal static string WinTrustStatusName(int result) {
             uint hresult = unchecked((uint)result);
             if (hresult == 0) return "Valid";
-            if (hresult == unchecked((uint)0x800B0100)) return "NotSigned";
-            if (hresult == unchecked((uint)0x80096010)) return "HashMismatch";
-            if (hresult == unchecked((uint)0x800B0111)) return "ExplicitDistrust";
-            if (hresult == unchecked((uint)0x800B0101)) return "Expired";
-            if (hresult == unchecked((uint)0x800B0109)) return "UntrustedRoot";
-            if (hresult == unchecked((uint)0x800B010C)) return "Revoked";
-            if (hresult == unchecked((uint)0x80092013)) return "RevocationOffline";
-            if (hresult == unchecked((uint)0x800B0004)) return "SubjectNotTrusted";
-            if (hresult == unchecked((uint)0x80070005)) return "AccessDenied";
+            if (hresult == 0x800B0100) return "NotSigned";
+            if (hresult == 0x80096010) return "HashMismatch";
+            if (hresult == 0x800B0111) return "ExplicitDistrust";
+            if (hresult == 0x800B0101) return "Expired";
+            if (hresult == 0x800B0109) return "UntrustedRoot";
+            if (hresult == 0x800B010C) return "Revoked";
+            if (hresult == 0x80092013) return "RevocationOffline";
+            if (hresult == 0x800B0004) return "SubjectNotTrusted";
+            if (hresult == 0x80070005) return "AccessDenied";
             return "Error-0x" + hresult.ToString("X8", System.Globalization.CultureInfo.InvariantCulture);
         }
 
@@ -552,7 +552,7 @@ namespace PrilaVia {
                 case "RevocationOffline": return "وضعیت ابطال گواهی قابل بررسی نبود.";
                 case "SubjectNotTrusted": return "ناشر فایل مورد اعتماد ویندوز نیست.";
                 case "AccessDenied": return "ویندوز اجازه کنترل امضای فایل را نداد.";
-                default: return "کنترل امضای فایل ناموفق بود؛ کد 0x" + (unchecked((uint)result)).ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + ".";
+                default: return "کنترل امضای فایل ناموفق بود؛ کد 0x" + unchecked((uint)result).ToString("X8", System.Globalization.CultureInfo.InvariantCulture) + ".";
             }
         }
 
