@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Ports;
-using System.Management;
 using System.Reflection;
-using System.Runtime.Serialization.Json;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using System.Security.Cryptography;
 
 namespace PrilaVia
 {
