@@ -79,7 +79,6 @@ namespace PrilaVia
             AddColumn("stage", "بخش", 22F, 110);
             AddColumn("status", "وضعیت", 17F, 100);
             AddColumn("detail", "نتیجه بررسی", 54F, 180);
-            for (var index = 0; index < 4; index++) Results.Columns[index].FillWeight = new[] { 7F, 22F, 17F, 54F }[index];
             Results.SelectionChanged += (sender, e) => ShowDetail();
             root.Controls.Add(Results, 0, 3);
 
